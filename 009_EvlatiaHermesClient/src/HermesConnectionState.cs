@@ -1,0 +1,9 @@
+namespace Evlatia.Hermes.Client;
+
+public enum HermesConnectionState
+{
+    Disconnected,
+    Connecting,
+    Connected,
+    Reconnecting
+}
