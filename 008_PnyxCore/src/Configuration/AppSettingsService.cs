@@ -10,8 +10,10 @@ internal sealed class AppSettingsService : IAppSettingsService
 {
     private static readonly JsonSerializerOptions JsonOptions = new() { WriteIndented = true };
 
+    // DoNotVerify: without it the folder path is empty when the folder does not exist yet.
     private readonly string _path = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "evlatia", "pnyx", "settings.json");
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify),
+        "evlatia", "pnyx", "settings.json");
     private readonly Lock _lock = new();
     private AppSettings? _current;
 

@@ -76,7 +76,7 @@ internal sealed class MediaService : IMediaService
     private static string LastSegment(string url)
     {
         var path = Uri.TryCreate(url, UriKind.Absolute, out var uri) ? uri.AbsolutePath : url;
-        return Uri.UnescapeDataString(path.TrimEnd('/').Split('/').Last());
+        return Uri.UnescapeDataString(path.Split('/').Last());
     }
 
     private static MediaType TypeOf(string fileName)
