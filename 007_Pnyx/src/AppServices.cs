@@ -8,6 +8,9 @@ using Pnyx.Core.Configuration;
 using Pnyx.Infrastructure.Avatars;
 using Pnyx.Infrastructure.Sounds;
 using Pnyx.ViewModels;
+using Pnyx.ViewModels.Main.Channels;
+using Pnyx.ViewModels.Main.Members;
+using Pnyx.ViewModels.Main.Messages;
 using Pnyx.ViewModels.Main.Shared;
 using Pnyx.ViewModels.Main.Toasts;
 using Pnyx.ViewModels.Main.Voice;
@@ -37,6 +40,10 @@ public static class AppServices
         services.AddSingleton<ToastHostViewModel>();
         services.AddSingleton<IToastService>(sp => sp.GetRequiredService<ToastHostViewModel>());
         services.AddSingleton<VoicePanelViewModel>();
+        services.AddSingleton<UserContextMenuFactory>();
+        services.AddSingleton<ChannelListViewModel>();
+        services.AddSingleton<MemberListViewModel>();
+        services.AddSingleton<MessageListViewModel>();
         services.AddSingleton<UserBarViewModel>();
         services.AddSingleton<AppearanceSettingsPageViewModel>();
         services.AddSingleton<NotificationsSettingsPageViewModel>();
@@ -60,7 +67,13 @@ public static class AppServices
         AppAppearance.ApplyTheme(settings.IsDarkTheme);
         AppAppearance.ApplyFontSize(settings.FontSize);
         services.GetRequiredService<NotificationSoundPlayer>();
-        return services.GetRequiredService<MainWindowViewModel>();
+        MainWindowViewModel main = services.GetRequiredService<MainWindowViewModel>();
+        main.Channels = services.GetRequiredService<ChannelListViewModel>();
+        main.Members = services.GetRequiredService<MemberListViewModel>();
+        var messages = services.GetRequiredService<MessageListViewModel>();
+        main.Messages = messages;
+        messages.Follow(services.GetRequiredService<ChannelListViewModel>());
+        return main;
     }
 
     /// <summary>

@@ -281,12 +281,10 @@ public sealed class HermesSession
                 var request = Arg<MoveParticipantRequest>(p);
                 _state.Demand<KickParticipantsPermission>(Sub);
                 var to = _state.FindVoiceChannel(request.ToChannelId).Id.Id.ToString();
+                // The moved client joins the new channel itself, which sends the left and joined
+                // notices that keep every client's voice state in step.
                 foreach (var session in SessionsIn(request.UserSub, _state.FindVoiceChannel(request.FromChannelId)))
-                {
-                    var from = session.Voice!.ChannelId;
-                    session.Voice = session.Voice with { ChannelId = to };
-                    _state.Broadcast("voice.moved", new VoiceMovedNotification(session.Sub, session.Voice.SessionId, from, to));
-                }
+                    _state.Broadcast("voice.moved", new VoiceMovedNotification(session.Sub, session.Voice!.SessionId, session.Voice.ChannelId, to));
                 return null;
             }
             case "voice.state":

@@ -63,7 +63,7 @@ public sealed class CharonClientTests(SymerenHome home) : IAsyncLifetime
         Assert.Equal("alice", me.Name.Name);
         Assert.True(me.IsOwner);
         Assert.Equal(2, (await ToListAsync(_alice.GetUsersAsync(Cancel))).Count);
-        Assert.Equal([me.Sub.Sub, "bob-sub"], (await _alice.GetOnlineUsersAsync(Cancel)).Order());
+        Assert.Equal(new[] { me.Sub.Sub, "bob-sub" }.Order(), (await _alice.GetOnlineUsersAsync(Cancel)).Order());
 
         var usersChanged = new Next<IReadOnlyList<User>>();
         _bob.UsersChanged += usersChanged.Set;

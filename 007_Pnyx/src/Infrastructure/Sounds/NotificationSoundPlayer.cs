@@ -25,13 +25,25 @@ public sealed class NotificationSoundPlayer
 
     private void OnMessageReceived(MessageNotification notification)
     {
+        if (SoundFor(notification) is { } wav)
+        {
+            _ = PlayAsync(wav);
+        }
+    }
+
+    /// <summary>
+    /// The WAV to play for that message: null while sounds are off or when the current user wrote
+    /// it.
+    /// </summary>
+    public byte[]? SoundFor(MessageNotification notification)
+    {
         AppSettings current = _settings.Current;
         if (!current.PlayNotificationSounds || notification.Message.AuthorSub == _userService.CurrentUser?.Sub)
         {
-            return;
+            return null;
         }
 
-        _ = PlayAsync(NotificationSound.ForPack(SoundPacks.Directory, current.SelectedSoundPack, current.NotificationVolume));
+        return NotificationSound.ForPack(SoundPacks.Directory, current.SelectedSoundPack, current.NotificationVolume);
     }
 
     private static async Task PlayAsync(byte[] wav)

@@ -72,19 +72,22 @@ public sealed class UserContextMenuFactory
     public bool IsSelf(string userSub) => _userService.CurrentUser?.Sub.Sub == userSub;
 
     /// <summary>
-    /// The volume (percent) of the user's first session in this client's call; 100 when not in it.
+    /// The volume (percent) set for the user's first voice session; 100 when none was set.
     /// </summary>
     public int GetVolume(string userSub) =>
-        _rtcService.Participants.FirstOrDefault(p => p.UserSub == userSub) is { } participant
-            ? (int)Math.Round(_rtcService.GetParticipantVolume(participant.SessionId) * 100)
+        VoiceSessionIds(userSub).FirstOrDefault() is { } sessionId
+            ? (int)Math.Round(_rtcService.GetParticipantVolume(sessionId) * 100)
             : 100;
 
-    /// <summary>Sets the volume (percent) of every session the user has in this client's call.</summary>
+    /// <summary>
+    /// Sets the volume (percent) of every voice session the user has; IRtcService keeps it by
+    /// session (1 = as received) and applies it to that session's audio.
+    /// </summary>
     public Action<int> VolumeSetter(string userSub) => percent =>
     {
-        foreach (RtcParticipant participant in _rtcService.Participants.Where(p => p.UserSub == userSub))
+        foreach (string sessionId in VoiceSessionIds(userSub))
         {
-            _ = RunAsync(() => _rtcService.SetParticipantVolumeAsync(participant.SessionId, percent / 100f), "Volume change failed");
+            _ = RunAsync(() => _rtcService.SetParticipantVolumeAsync(sessionId, percent / 100f), "Volume change failed");
         }
     };
 
@@ -126,6 +129,12 @@ public sealed class UserContextMenuFactory
             : [.. role.Members, userSub];
         await _roleService.UpdateAsync(role with { Members = members });
     }
+
+    private IEnumerable<string> VoiceSessionIds(string userSub) =>
+        _channelService.Channels
+            .SelectMany(c => c.VoiceMembers)
+            .Where(m => m.UserSub == userSub && !m.IsPending)
+            .Select(m => m.SessionId);
 
     private string? FindVoiceChannelId(string userSub) =>
         _channelService.Channels

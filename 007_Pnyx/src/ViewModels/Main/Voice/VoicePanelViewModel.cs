@@ -25,13 +25,21 @@ public sealed partial class VoicePanelViewModel : ViewModelBase
     private string _channelName = string.Empty;
 
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(MicrophoneText))]
     private bool _isMicrophoneEnabled;
 
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(DeafenText))]
     private bool _isDeafened;
 
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(ScreenShareText))]
     private bool _isScreenSharing;
+
+    /// <summary>The buttons' labels name what a press does.</summary>
+    public string MicrophoneText => IsMicrophoneEnabled ? "Mute" : "Unmute";
+    public string DeafenText => IsDeafened ? "Undeafen" : "Deafen";
+    public string ScreenShareText => IsScreenSharing ? "Stop share" : "Share";
 
     public IAsyncRelayCommand ToggleMicrophoneCommand { get; }
     public IAsyncRelayCommand ToggleDeafenCommand { get; }
