@@ -57,6 +57,12 @@ public partial class MessageListView : UserControl
 
     private void OnScrollChanged(object? sender, ScrollChangedEventArgs e)
     {
+        // The event bubbles up from the scroll viewers inside markdown rows too.
+        if (e.Source != Scroller)
+        {
+            return;
+        }
+
         if (e.ExtentDelta.Y != 0 || e.ViewportDelta.Y != 0)
         {
             if (_olderInserted)
