@@ -2,6 +2,7 @@ using System.Runtime.InteropServices;
 using Evlatia.Charon.Client.Models;
 using Evlatia.Charon.Client.Rtc;
 using Evlatia.Charon.Client.Rtc.Internal.Audio;
+using Evlatia.Charon.Client.Rtc.Internal.Video.ScreenCapture;
 using LiveKit.Rtc;
 using PortAudioSharp;
 using Xunit;
@@ -221,6 +222,49 @@ public sealed class RtcServiceTests : IDisposable
         Assert.Equal(expected, await played.Task.WaitAsync(Timeout, Cancel));
         playback.Stop();
     }
+
+    [Fact]
+    public async Task Screen_share_captures_the_X11_screen_and_tells_the_server()
+    {
+        Assert.True(Environment.GetEnvironmentVariable("DISPLAY") is { Length: > 0 },
+            "DISPLAY is unset: run the tests under xvfb-run -a -s \"-screen 0 1280x1024x24\".");
+        nint display = XOpenDisplay(null);
+        Assert.NotEqual(0, display);
+        int screen = XDefaultScreen(display), width = XDisplayWidth(display, screen), height = XDisplayHeight(display, screen);
+        nint gc = XDefaultGC(display, screen);
+        XSetForeground(display, gc, 0xFF0000);
+        XFillRectangle(display, XDefaultRootWindow(display), gc, 100, 100, 200, 200);
+        // Held open to the end: Xvfb resets, clearing the drawing, when its last client leaves.
+        XSync(display, false);
+
+        await _rtc.JoinAsync("voice-1", Cancel);
+        await _rtc.SetScreenShareEnabledAsync(true, cancellationToken: Cancel);
+        var source = Assert.IsType<X11ScreenCaptureSource>(_rtc.GetLocalScreenShareSource());
+        var arrived = new TaskCompletionSource<RtcVideoFrame>(TaskCreationOptions.RunContinuationsAsynchronously);
+        source.FrameAvailable += frame => arrived.TrySetResult(frame);
+        var frame = await arrived.Task.WaitAsync(Timeout, Cancel);
+        Assert.Equal((width, height, width * height * 4), (frame.Width, frame.Height, frame.Data.Length));
+        int inside = (200 * width + 200) * 4, outside = (50 * width + 50) * 4;
+        Assert.Equal([255, 0, 0], frame.Data[inside..(inside + 3)]);
+        Assert.NotEqual([255, 0, 0], frame.Data[outside..(outside + 3)]);
+        Assert.True(_rtc.IsScreenSharing && Assert.Single(_rtc.Participants).IsScreenSharing);
+
+        await _rtc.SetScreenShareEnabledAsync(false, cancellationToken: Cancel);
+        Assert.Equal((false, null), (_rtc.IsScreenSharing, _rtc.GetLocalScreenShareSource()));
+        Assert.Equal([(false, false, true), (false, false, false)], _reported);
+        XCloseDisplay(display);
+    }
+
+    [DllImport("libX11")] private static extern nint XOpenDisplay(string? name);
+    [DllImport("libX11")] private static extern int XDefaultScreen(nint display);
+    [DllImport("libX11")] private static extern int XDisplayWidth(nint display, int screen);
+    [DllImport("libX11")] private static extern int XDisplayHeight(nint display, int screen);
+    [DllImport("libX11")] private static extern nint XDefaultGC(nint display, int screen);
+    [DllImport("libX11")] private static extern nint XDefaultRootWindow(nint display);
+    [DllImport("libX11")] private static extern int XSetForeground(nint display, nint gc, nuint pixel);
+    [DllImport("libX11")] private static extern int XFillRectangle(nint display, nint drawable, nint gc, int x, int y, uint w, uint h);
+    [DllImport("libX11")] private static extern int XSync(nint display, bool discard);
+    [DllImport("libX11")] private static extern int XCloseDisplay(nint display);
 
     private static Task Signal(Action<Action> subscribe)
     {

@@ -139,7 +139,7 @@ public sealed partial class MessageItemViewModel : ViewModelBase
 
     public MessageTextKind TextKind => KindOf(Text);
 
-    public bool ShowPlainText => TextKind == MessageTextKind.Plain;
+    public bool ShowPlainText => TextKind == MessageTextKind.Plain && Text.Length > 0;
 
     public bool ShowUrlText => TextKind == MessageTextKind.Url;
 

@@ -133,9 +133,17 @@ public sealed partial class MessageListViewModel : ViewModelBase
             return;
         }
 
+        // Rows that came in while the page was on its way stay after it.
+        var arrived = Messages.Where(m => page.All(p => p.Id != m.Message.Id)).ToList();
+        Messages.Clear();
         foreach (Message message in page)
         {
             Messages.Add(CreateItem(message));
+        }
+
+        foreach (MessageItemViewModel item in arrived)
+        {
+            Messages.Add(item);
         }
 
         HasOlder = page.Count == PageSize;
@@ -241,15 +249,19 @@ public sealed partial class MessageListViewModel : ViewModelBase
         }
     }
 
-    /// <summary>A new message of the shown channel goes in before the rows still being sent.</summary>
+    /// <summary>
+    /// A new message of the shown channel goes in by time, before the rows still being sent; one
+    /// older than the loaded page (a late notice) is left to the older pages.
+    /// </summary>
     private void OnReceived(Message message)
     {
-        if (message.ChannelId != Channel?.Id || Find(message.Id) != null)
+        if (message.ChannelId != Channel?.Id || Find(message.Id) != null
+            || (HasOlder && Messages.FirstOrDefault()?.Message.CreatedAtUtc > message.CreatedAtUtc))
         {
             return;
         }
 
-        int index = Messages.TakeWhile(m => !m.IsOptimistic).Count();
+        int index = Messages.TakeWhile(m => !m.IsOptimistic && m.Message.CreatedAtUtc <= message.CreatedAtUtc).Count();
         Messages.Insert(index, CreateItem(message));
         Refresh();
     }
