@@ -25,7 +25,7 @@ public sealed partial class ChannelListViewModel : ViewModelBase
     private readonly UserContextMenuFactory _menuFactory;
     private readonly IToastService _toastService;
     private bool _joining;
-    private bool _watchingOwnScreen;
+    private string? _watchedUserSub;
 
     /// <summary>The selected text channel's item; the view's list binds it.</summary>
     [ObservableProperty] private TextChannelItemViewModel? _selectedTextChannelItem;
@@ -73,13 +73,6 @@ public sealed partial class ChannelListViewModel : ViewModelBase
         _rtcService.ScreenShareTrackRemoved += (_, source) => Dispatcher.UIThread.Post(() =>
         {
             if (WatchedScreenShare?.Source == source)
-            {
-                WatchedScreenShare = null;
-            }
-        });
-        _rtcService.ScreenShareStopped += () => Dispatcher.UIThread.Post(() =>
-        {
-            if (_watchingOwnScreen)
             {
                 WatchedScreenShare = null;
             }
@@ -146,6 +139,13 @@ public sealed partial class ChannelListViewModel : ViewModelBase
 
         Sync(VoiceChannels, voiceItems);
         UpdateCurrentChannel();
+
+        // A watched screen share closes once its user no longer shares in any voice channel.
+        if (WatchedScreenShare != null && !ordered.SelectMany(c => c.VoiceMembers)
+                .Any(m => m.UserSub == _watchedUserSub && m.IsScreenSharing))
+        {
+            WatchedScreenShare = null;
+        }
     }
 
     /// <summary>
@@ -253,7 +253,7 @@ public sealed partial class ChannelListViewModel : ViewModelBase
             return;
         }
 
-        _watchingOwnScreen = isSelf;
+        _watchedUserSub = userSub;
         WatchedScreenShare = new ScreenShareViewModel(source, $"{displayName}'s screen", () => WatchedScreenShare = null);
     }
 

@@ -57,7 +57,8 @@ public sealed partial class MemberListViewModel : ViewModelBase
             if (!_items.TryGetValue(user.Sub.Sub, out MemberItemViewModel? item)
                 || item.User.Name != user.Name || item.User.AvatarBlobId != user.AvatarBlobId)
             {
-                item = new MemberItemViewModel(user, _menuFactory.Create(user.Sub.Sub, user.Name.Name, user.AvatarBlobId));
+                // The menu gets its avatar from the item's load below, so it is fetched once.
+                item = new MemberItemViewModel(user, _menuFactory.Create(user.Sub.Sub, user.Name.Name, avatarBlobId: null));
                 _items[user.Sub.Sub] = item;
                 _ = LoadAvatarAsync(item);
             }
@@ -96,7 +97,11 @@ public sealed partial class MemberListViewModel : ViewModelBase
         var avatar = await _avatarService.ResolveAsync(item.User.AvatarBlobId).ConfigureAwait(false);
         if (avatar != null)
         {
-            Dispatcher.UIThread.Post(() => item.AvatarImage = avatar);
+            Dispatcher.UIThread.Post(() =>
+            {
+                item.AvatarImage = avatar;
+                item.ContextMenuViewModel.SetAvatar(avatar);
+            });
         }
     }
 }

@@ -27,6 +27,7 @@ public sealed partial class MessageListViewModel : ViewModelBase
     public static readonly TimeSpan GroupWindow = TimeSpan.FromMinutes(5);
 
     private readonly IMessageService _messageService;
+    private readonly IConnectionService _connectionService;
     private readonly IUserService _userService;
     private readonly IRoleService _roleService;
     private readonly IBitmapAvatarService _avatarService;
@@ -51,6 +52,7 @@ public sealed partial class MessageListViewModel : ViewModelBase
 
     public MessageListViewModel(
         IMessageService messageService,
+        IConnectionService connectionService,
         IUserService userService,
         IRoleService roleService,
         IBitmapAvatarService avatarService,
@@ -61,6 +63,7 @@ public sealed partial class MessageListViewModel : ViewModelBase
         UserContextMenuFactory? menuFactory = null)
     {
         _messageService = messageService;
+        _connectionService = connectionService;
         _userService = userService;
         _roleService = roleService;
         _avatarService = avatarService;
@@ -70,6 +73,15 @@ public sealed partial class MessageListViewModel : ViewModelBase
         _menuFactory = menuFactory;
         Composer = new MessageComposerViewModel(this, messageService, fileUploadService, toastService);
 
+        // The channel may be selected before the message service is ready; each (re)connection
+        // loads the shown channel again, with what came in meanwhile.
+        _connectionService.IsReadyChanged += ready =>
+        {
+            if (ready)
+            {
+                Dispatcher.UIThread.Post(() => _ = LoadAsync());
+            }
+        };
         _messageService.MessageReceived += n => Dispatcher.UIThread.Post(() => OnReceived(n.Message));
         _messageService.MessageChanged += m => Dispatcher.UIThread.Post(() => Find(m.Id)?.Update(m));
         _messageService.MessageDeleted += n => Dispatcher.UIThread.Post(() => OnDeleted(n.MessageId));
@@ -111,6 +123,7 @@ public sealed partial class MessageListViewModel : ViewModelBase
     {
         if (oldValue?.Id != newValue?.Id)
         {
+            Composer.Reset();
             _ = LoadAsync();
         }
     }
@@ -120,9 +133,8 @@ public sealed partial class MessageListViewModel : ViewModelBase
     {
         int version = ++_loadVersion;
         Messages.Clear();
-        Composer.Reset();
         HasOlder = false;
-        if (Channel is not { } channel)
+        if (Channel is not { } channel || !_connectionService.IsReady)
         {
             return;
         }
