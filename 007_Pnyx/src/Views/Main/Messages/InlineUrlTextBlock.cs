@@ -14,6 +14,8 @@ namespace Pnyx.Views.Main.Messages;
 /// </summary>
 public sealed class InlineUrlTextBlock : TextBlock
 {
+    private static readonly Cursor HandCursor = new(StandardCursorType.Hand);
+
     private readonly List<(int Start, int Length, Uri Uri)> _links = [];
 
     public InlineUrlTextBlock() => TextWrapping = TextWrapping.Wrap;
@@ -64,7 +66,7 @@ public sealed class InlineUrlTextBlock : TextBlock
     protected override void OnPointerMoved(PointerEventArgs e)
     {
         base.OnPointerMoved(e);
-        Cursor = LinkAt(e.GetPosition(this)) != null ? new Cursor(StandardCursorType.Hand) : null;
+        Cursor = LinkAt(e.GetPosition(this)) != null ? HandCursor : null;
     }
 
     protected override void OnPointerReleased(PointerReleasedEventArgs e)
