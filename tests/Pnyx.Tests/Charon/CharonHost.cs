@@ -20,9 +20,9 @@ public sealed class CharonHost(WebApplication app) : IAsyncDisposable
 
     public Uri Url => new(app.Urls.First());
 
-    public static async Task<CharonHost> StartAsync(string issuer = "http://127.0.0.1:9")
+    public static async Task<CharonHost> StartAsync(string issuer = "http://127.0.0.1:9", string url = "http://127.0.0.1:0")
     {
-        var app = CharonServer.Program.Build(["--urls", "http://127.0.0.1:0", "--issuer", issuer, "--Logging:LogLevel:Default", "Warning"]);
+        var app = CharonServer.Program.Build(["--urls", url, "--issuer", issuer, "--Logging:LogLevel:Default", "Warning"]);
         await app.StartAsync(TestContext.Current.CancellationToken);
         return new CharonHost(app);
     }

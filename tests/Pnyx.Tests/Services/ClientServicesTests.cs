@@ -254,6 +254,25 @@ public sealed class ClientServicesTests(SymerenHome home) : IAsyncLifetime
     }
 
     [Fact]
+    public async Task DroppedSocket_Reconnects_AndServicesAreInitializedAgain()
+    {
+        await Connection.ConnectAsync(Cancel);
+        var states = new Next<ConnectionState>();
+        Connection.ConnectionStateChanged += states.Set;
+        var port = _charon.Url.Port;
+
+        // A new server on the same port: the channels it seeds have new ids.
+        await _charon.DisposeAsync();
+        Assert.Equal(ConnectionState.Reconnecting, await states.WaitAsync());
+        Assert.Empty(_services.GetRequiredService<IChannelService>().Channels);
+        _charon = await CharonHost.StartAsync(_signIn.Url, $"http://127.0.0.1:{port}");
+
+        Assert.Equal(ConnectionState.Connected, await states.WaitAsync());
+        Assert.True(Connection.IsReady);
+        Assert.Equal(2, _services.GetRequiredService<IChannelService>().Channels.Count);
+    }
+
+    [Fact]
     public async Task Disconnect_ResetsEveryService_AndCallsThenFail()
     {
         await Connection.ConnectAsync(Cancel);
