@@ -9,7 +9,7 @@ namespace Evlatia.Charon.Client.DependencyInjection;
 internal sealed class ResolverCache
 {
     private static readonly string CachePath = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify),
         "evlatia", "charon", "resolver-cache.json");
 
     private Dictionary<string, CacheEntry> _entries = new();
