@@ -217,10 +217,7 @@ public sealed class RtcService : IRtcService
         List<RtcParticipant> left;
         lock (_sync)
         {
-            left = [.. _remotes.Values.Select(r => r.Participant)];
-            foreach (var remote in _remotes.Values)
-                DisposeRemote(remote);
-            _remotes.Clear();
+            left = TakeRemotes();
             if (_self is not null)
                 left.Add(_self);
             _self = null;
@@ -299,12 +296,7 @@ public sealed class RtcService : IRtcService
             _room = null;
             List<RtcParticipant> left;
             lock (_sync)
-            {
-                left = [.. _remotes.Values.Select(r => r.Participant)];
-                foreach (var remote in _remotes.Values)
-                    DisposeRemote(remote);
-                _remotes.Clear();
-            }
+                left = TakeRemotes();
             foreach (var participant in left)
                 ParticipantLeft?.Invoke(participant);
             try
@@ -317,6 +309,16 @@ public sealed class RtcService : IRtcService
                 await EndCallAsync(leaveGateway: true, kicked: false);
             }
         });
+
+    /// <summary>Drops every remote participant (under _sync) and returns them.</summary>
+    private List<RtcParticipant> TakeRemotes()
+    {
+        List<RtcParticipant> taken = [.. _remotes.Values.Select(r => r.Participant)];
+        foreach (var remote in _remotes.Values)
+            DisposeRemote(remote);
+        _remotes.Clear();
+        return taken;
+    }
 
     // ── microphone, deafen and volumes ───────────────────────────────────────
 
