@@ -63,7 +63,7 @@ public sealed class ChannelListTests
         var panel = host.Get<VoicePanelViewModel>();
         await panel.ToggleMicrophoneCommand.ExecuteAsync(null);
         await panel.ToggleDeafenCommand.ExecuteAsync(null);
-        await AppHost.WaitUntilAsync(() => voice.Participants[0] is { IsMicMuted: true, IsDeafened: true });
+        await AppHost.WaitUntilAsync(() => voice.Participants.FirstOrDefault() is { IsMicMuted: true, IsDeafened: true });
 
         var bob = await host.ConnectOtherAsync("bob");
         await bob.JoinVoiceChannelAsync(new JoinVoiceChannelRequest(voice.Id, false, false), Cancel);

@@ -74,7 +74,9 @@ public sealed class MemberListTests
         await AppHost.WaitUntilAsync(() => host.Get<IRoleService>().Roles[0].Members.Count == 0);
 
         // Kick from bob's voice tile: bob's client hears that its session left.
-        var tile = host.Get<ChannelListViewModel>().VoiceChannels[0].Participants.Single();
+        var voice = host.Get<ChannelListViewModel>().VoiceChannels[0];
+        await AppHost.WaitUntilAsync(() => voice.Participants.Count == 1);
+        var tile = voice.Participants.Single();
         var tileMenu = new UserContextMenu { ViewModel = tile.ContextMenu };
         Assert.Equal(["header", "Separator", "volume", "Kick from Voice", "Roles"], Describe(tileMenu));
         Assert.True(tile.ContextMenu.Header.IsInVoice);
