@@ -4,6 +4,7 @@ using Avalonia.Controls.Documents;
 using Avalonia.Input;
 using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
+using Avalonia.Reactive;
 using Avalonia.Threading;
 using Markdown.Avalonia;
 using Pnyx.ViewModels.Main.Messages;
@@ -18,7 +19,13 @@ public partial class MessageItemView : UserControl
 {
     private MessageItemViewModel? _viewModel;
 
-    public MessageItemView() => InitializeComponent();
+    public MessageItemView()
+    {
+        InitializeComponent();
+        // The markdown package's styles size its text by this resource (headings by a multiple of it).
+        this.GetResourceObservable("MessageFontSize")
+            .Subscribe(new AnonymousObserver<object?>(size => MarkdownHost.Resources["ControlContentThemeFontSize"] = size));
+    }
 
     protected override void OnDataContextChanged(EventArgs e)
     {
@@ -70,7 +77,6 @@ public partial class MessageItemView : UserControl
         if (viewModel?.ShowMarkdown == true)
         {
             var markdown = new MarkdownScrollViewer { Markdown = viewModel.Text };
-            markdown.Bind(TextElement.FontSizeProperty, markdown.GetResourceObservable("MessageFontSize"));
             MarkdownHost.Children.Add(markdown);
         }
     }
