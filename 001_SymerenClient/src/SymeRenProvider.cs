@@ -118,7 +118,7 @@ internal sealed class SymeRenProvider
             refreshIn = TimeSpan.Zero;
 
         // The timer fires once; each successful refresh or re-authentication replaces it via
-        // ScheduleRefresh, so renewal continues only while those calls succeed.
+        // ScheduleRefresh, and when both fail it is set to fire again in a few seconds.
         _refreshTimer = new Timer(
             state => { _ = RefreshTokenAsync(); },
             null,
@@ -141,8 +141,16 @@ internal sealed class SymeRenProvider
         catch (Exception)
         {
             // Any failure of the refresh, including a non-success status or an empty body, falls
-            // back to a full challenge sign-in with the device key.
-            await AuthenticateAsync();
+            // back to a full challenge sign-in with the device key; when that fails too, for
+            // example while the server is unreachable, both are tried again shortly.
+            try
+            {
+                await AuthenticateAsync();
+            }
+            catch (Exception)
+            {
+                _refreshTimer?.Change(TimeSpan.FromSeconds(5), Timeout.InfiniteTimeSpan);
+            }
         }
     }
 

@@ -528,7 +528,10 @@ public sealed class RtcService : IRtcService
                     .Where(c => c.Width <= MaxCameraWidth && c.Height <= MaxCameraHeight)
                     .DefaultIfEmpty(descriptor.Characteristics[0])
                     .MaxBy(c => c.Width * c.Height)!;
-                _camera = new CameraVideoSource(descriptor, characteristics);
+                var camera = new CameraVideoSource(descriptor, characteristics);
+                try { await camera.Opening; }
+                catch { camera.Dispose(); throw; }
+                _camera = camera;
                 _cameraPublication = await PublishAsync(_camera.CreateTrack(), TrackSource.SourceCamera, cancellationToken);
             }
             else

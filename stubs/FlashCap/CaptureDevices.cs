@@ -1,6 +1,8 @@
 // Stand-in for the FlashCap camera library and the machine's camera: one camera, 640x480 at 30
 // frames a second, whose opened and started device calls the frame callback at that rate with a
-// blank (black) Rgb24 image. Only the members Pnyx calls.
+// blank (black) image, or what a test's own CaptureDevice.Scene draws, as the library gives it: a
+// 24-bit bitmap file. One device of a camera streams at a time; starting another fails, as a busy
+// camera does. Only the members Pnyx calls.
 namespace FlashCap;
 
 public enum TranscodeFormats
@@ -47,6 +49,11 @@ public sealed class CaptureDevice : IDisposable
     private CancellationTokenSource? _cts;
     private Task? _loop;
 
+    private static CaptureDevice? _streaming;
+
+    /// <summary>Draws what the camera sees into Width x Height pixels of R, G, B, rows top down.</summary>
+    public static Action<byte[]>? Scene { get; set; }
+
     internal CaptureDevice(VideoCharacteristics characteristics, PixelBufferArrivedDelegate callback)
     {
         _characteristics = characteristics;
@@ -55,6 +62,8 @@ public sealed class CaptureDevice : IDisposable
 
     public Task StartAsync(CancellationToken ct = default)
     {
+        if (Interlocked.CompareExchange(ref _streaming, this, null) is { } other && other != this)
+            throw new InvalidOperationException("The camera is busy.");
         if (_cts is null)
         {
             _cts = new CancellationTokenSource();
@@ -70,7 +79,23 @@ public sealed class CaptureDevice : IDisposable
         {
             while (await timer.WaitForNextTickAsync(ct).ConfigureAwait(false))
             {
-                var image = new byte[_characteristics.Width * _characteristics.Height * 3];
+                int width = _characteristics.Width, height = _characteristics.Height, stride = (width * 3 + 3) & ~3;
+                var pixels = new byte[width * height * 3];
+                Scene?.Invoke(pixels);
+                // BITMAPFILEHEADER and BITMAPINFOHEADER, then the rows bottom up, B, G, R per pixel.
+                var image = new byte[54 + stride * height];
+                "BM"u8.CopyTo(image);
+                BitConverter.TryWriteBytes(image.AsSpan(2), image.Length);
+                BitConverter.TryWriteBytes(image.AsSpan(10), 54);
+                BitConverter.TryWriteBytes(image.AsSpan(14), 40);
+                BitConverter.TryWriteBytes(image.AsSpan(18), width);
+                BitConverter.TryWriteBytes(image.AsSpan(22), height);
+                BitConverter.TryWriteBytes(image.AsSpan(26), (short)1);
+                BitConverter.TryWriteBytes(image.AsSpan(28), (short)24);
+                for (int y = 0; y < height; y++)
+                    for (int x = 0; x < width * 3; x += 3)
+                        for (int c = 0; c < 3; c++)
+                            image[54 + (height - 1 - y) * stride + x + c] = pixels[y * width * 3 + x + 2 - c];
                 _callback(new PixelBufferScope(new PixelBuffer(image)));
             }
         }
@@ -85,6 +110,7 @@ public sealed class CaptureDevice : IDisposable
         await _loop!.ConfigureAwait(false);
         _cts.Dispose();
         _cts = null;
+        Interlocked.CompareExchange(ref _streaming, null, this);
     }
 
     public void Dispose() => StopAsync().GetAwaiter().GetResult();
@@ -103,6 +129,6 @@ public sealed class PixelBuffer
 
     internal PixelBuffer(byte[] image) => _image = image;
 
-    /// <summary>A copy of the image: Width x Height pixels of 3 bytes (R, G, B), rows top down.</summary>
+    /// <summary>A copy of the image: a 24-bit bitmap file, rows bottom up, 3 bytes (B, G, R) a pixel.</summary>
     public byte[] CopyImage() => (byte[])_image.Clone();
 }

@@ -254,11 +254,12 @@ internal sealed class ChannelService : IChannelService, IRtcVoiceGateway, IEvlat
     public async Task LeaveVoiceChannelAsync(string channelId, CancellationToken cancellationToken = default)
     {
         // Only a pending join for this same channel is cancelled; a pending join elsewhere is
-        // kept.
+        // kept. The placeholder leaves Channels at once, with no server voice event needed.
         if (_pendingChannelId == channelId)
         {
             _pendingChannelId = null;
             _pendingParticipant = null;
+            RebuildAndNotify();
         }
 
         await _voice.LeaveVoiceChannelAsync(channelId, cancellationToken);

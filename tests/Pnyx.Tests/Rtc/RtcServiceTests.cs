@@ -2,7 +2,9 @@ using System.Runtime.InteropServices;
 using Evlatia.Charon.Client.Models;
 using Evlatia.Charon.Client.Rtc;
 using Evlatia.Charon.Client.Rtc.Internal.Audio;
+using Evlatia.Charon.Client.Rtc.Internal.Video.Camera;
 using Evlatia.Charon.Client.Rtc.Internal.Video.ScreenCapture;
+using FlashCap;
 using LiveKit.Rtc;
 using PortAudioSharp;
 using Xunit;
@@ -35,6 +37,7 @@ public sealed class RtcServiceTests : IDisposable
         _rtc.Dispose();
         PortAudio.InputSignal = null;
         PortAudio.OutputSink = null;
+        CaptureDevice.Scene = null;
     }
 
     [Fact]
@@ -133,8 +136,10 @@ public sealed class RtcServiceTests : IDisposable
     }
 
     [Fact]
-    public async Task Camera_source_delivers_frames_of_the_camera_size()
+    public async Task Camera_source_delivers_top_down_RGB_frames_of_the_camera_size()
     {
+        // The camera sees a red top-left pixel and a blue bottom-right one.
+        CaptureDevice.Scene = pixels => (pixels[0], pixels[^1]) = (255, 255);
         await Assert.ThrowsAsync<InvalidOperationException>(() => _rtc.SetCameraEnabledAsync(true, Cancel));
         await _rtc.JoinAsync("voice-1", Cancel);
         await _rtc.SetCameraEnabledAsync(true, Cancel);
@@ -144,11 +149,45 @@ public sealed class RtcServiceTests : IDisposable
 
         var frame = await arrived.Task.WaitAsync(Timeout, Cancel);
         Assert.Equal((640, 480, 640 * 480 * 3, RtcVideoFormat.Rgb24), (frame.Width, frame.Height, frame.Data.Length, frame.Format));
+        Assert.Equal([255, 0, 0, 0, 0, 0, 0, 0, 255], [.. frame.Data[..3], .. frame.Data[3..6], .. frame.Data[^3..]]);
         Assert.Same(source, _rtc.GetParticipantCameraSource("s1"));
         Assert.True(Assert.Single(_rtc.Participants).HasCamera);
 
         await _rtc.SetCameraEnabledAsync(false, Cancel);
         Assert.Equal((false, null), (_rtc.IsCameraEnabled, _rtc.GetLocalCameraSource()));
+    }
+
+    [Fact]
+    public async Task A_camera_busy_elsewhere_fails_to_turn_on_and_stays_off()
+    {
+        var descriptor = new CaptureDevices().EnumerateDescriptors().Single();
+        using var other = await descriptor.OpenAsync(descriptor.Characteristics[0], TranscodeFormats.Auto, _ => { }, Cancel);
+        await other.StartAsync(Cancel);
+        await _rtc.JoinAsync("voice-1", Cancel);
+
+        var error = await Assert.ThrowsAsync<InvalidOperationException>(() => _rtc.SetCameraEnabledAsync(true, Cancel));
+        Assert.Equal("The camera is busy.", error.Message);
+        Assert.False(_rtc.IsCameraEnabled || Assert.Single(_rtc.Participants).HasCamera);
+        await other.StopAsync(Cancel);
+        await _rtc.SetCameraEnabledAsync(true, Cancel);
+        Assert.True(_rtc.IsCameraEnabled);
+    }
+
+    [Fact]
+    public async Task A_camera_stopped_or_disposed_before_it_opened_gives_no_frames()
+    {
+        var descriptor = new CaptureDevices().EnumerateDescriptors().Single();
+        int frames = 0;
+        var stopped = new CameraVideoSource(descriptor, descriptor.Characteristics[0]);
+        stopped.FrameAvailable += _ => Interlocked.Increment(ref frames);
+        await stopped.StopAsync();
+        var disposed = new CameraVideoSource(descriptor, descriptor.Characteristics[0]);
+        disposed.FrameAvailable += _ => Interlocked.Increment(ref frames);
+        disposed.Dispose();
+
+        await Task.Delay(300, Cancel);
+        Assert.Equal(0, frames);
+        stopped.Dispose();
     }
 
     [Fact]
@@ -252,6 +291,26 @@ public sealed class RtcServiceTests : IDisposable
         await _rtc.SetScreenShareEnabledAsync(false, cancellationToken: Cancel);
         Assert.Equal((false, null), (_rtc.IsScreenSharing, _rtc.GetLocalScreenShareSource()));
         Assert.Equal([(false, false, true), (false, false, false)], _reported);
+
+        // Scaled, each frame keeps its own pixels; Dispose waits for the frame being handed on.
+        var scaled = new X11ScreenCaptureSource(30, 320, 256);
+        var frames = new List<byte[]>();
+        var second = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        bool handing = false;
+        scaled.FrameAvailable += frame =>
+        {
+            frames.Add(frame.Data);
+            if (frames.Count != 2)
+                return;
+            handing = true;
+            second.TrySetResult();
+            Thread.Sleep(200);
+            handing = false;
+        };
+        await second.Task.WaitAsync(Timeout, Cancel);
+        scaled.Dispose();
+        Assert.False(handing);
+        Assert.NotSame(frames[0], frames[1]);
         XCloseDisplay(display);
     }
 

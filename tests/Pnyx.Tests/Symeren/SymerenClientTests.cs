@@ -39,6 +39,23 @@ public sealed class SymerenClientTests(SymerenHome home)
     }
 
     [Fact]
+    public async Task Renewal_GoesOnAfterABriefServerOutage()
+    {
+        var server = await SignInServer.StartAsync("--key", home.PublicKeyPath, "--name", "user1", "--token-lifetime", "61");
+        var url = server.Url;
+        var client = new SymeRenClient(ServerConfiguration.FromString(url));
+        await client.AuthenticateAsync();
+        await server.DisposeAsync();
+        // Renewal is due within a second: it fails, and so does the fallback sign-in.
+        await Task.Delay(TimeSpan.FromSeconds(2), Cancel);
+
+        var renewed = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        client.CodeAuthenticationChanged += (_, _) => renewed.TrySetResult();
+        await using var restarted = await SignInServer.StartAsync("--urls", url, "--key", home.PublicKeyPath, "--name", "user1");
+        await renewed.Task.WaitAsync(TimeSpan.FromSeconds(10), Cancel);
+    }
+
+    [Fact]
     public void SignIn_WithoutKeyFiles_ThrowsKeyMissing() =>
         Assert.IsType<KeyMissingException>(home.SignInWithoutKeys);
 

@@ -472,13 +472,14 @@ internal static partial class EglDmaBufScaler
             "varying vec2 vTex;\n" +
             "void main() { gl_Position = aPos; vTex = aTex; }\n";
 
-        // BGRA → RGBA swizzle in fragment shader (EXTERNAL_OES gives BGRA order from DMA-buf).
+        // No swizzle: the buffer is imported with the fourcc of its format, so sampling already
+        // returns red, green, blue and alpha in place, and the RGBA readback keeps that order.
         const string fs =
             "#extension GL_OES_EGL_image_external : require\n" +
             "precision mediump float;\n" +
             "uniform samplerExternalOES uTex;\n" +
             "varying vec2 vTex;\n" +
-            "void main() { gl_FragColor = texture2D(uTex, vTex).bgra; }\n";
+            "void main() { gl_FragColor = texture2D(uTex, vTex); }\n";
 
         uint vert = CompileShader(GlVertexShader, vs);
         uint frag = CompileShader(GlFragmentShader, fs);

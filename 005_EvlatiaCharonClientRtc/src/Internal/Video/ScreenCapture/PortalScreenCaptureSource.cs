@@ -98,34 +98,45 @@ internal sealed class PortalScreenCaptureSource : IScreenCaptureSource
         // One session bus connection carries all four portal calls and stays open for the life of
         // this object, because the portal session is tied to it.
         var connection = new Connection(Address.Session!);
-        await connection.ConnectAsync();
+        SafeFileHandle? pipeWireFd = null;
+        try
+        {
+            await connection.ConnectAsync();
 
-        // The session token only has to be unique per process; a fresh GUID keeps two concurrent
-        // shares from colliding on the same session object path.
-        var sessionHandleToken = $"evlatia_{Guid.NewGuid():N}";
+            // The session token only has to be unique per process; a fresh GUID keeps two concurrent
+            // shares from colliding on the same session object path.
+            var sessionHandleToken = $"evlatia_{Guid.NewGuid():N}";
 
-        // ---- 1. CreateSession ----------------------------------------
-        var sessionPath = await CreateSessionAsync(connection, sessionHandleToken, cancellationToken);
+            // ---- 1. CreateSession ----------------------------------------
+            var sessionPath = await CreateSessionAsync(connection, sessionHandleToken, cancellationToken);
 
-        // ---- 2. SelectSources ----------------------------------------
-        await SelectSourcesAsync(connection, sessionPath, cancellationToken);
+            // ---- 2. SelectSources ----------------------------------------
+            await SelectSourcesAsync(connection, sessionPath, cancellationToken);
 
-        // ---- 3. Start ------------------------------------------------
-        var (nodeId, nativeWidth, nativeHeight) = await StartAsync(connection, sessionPath, parentWindowHandle ?? string.Empty, cancellationToken);
+            // ---- 3. Start ------------------------------------------------
+            var (nodeId, nativeWidth, nativeHeight) = await StartAsync(connection, sessionPath, parentWindowHandle ?? string.Empty, cancellationToken);
 
-        // ---- 4. OpenPipeWireRemote -----------------------------------
-        var pipeWireFd = await OpenPipeWireRemoteAsync(connection, sessionPath, cancellationToken)
-            ?? throw new InvalidOperationException("OpenPipeWireRemote returned no file descriptor.");
+            // ---- 4. OpenPipeWireRemote -----------------------------------
+            pipeWireFd = await OpenPipeWireRemoteAsync(connection, sessionPath, cancellationToken)
+                ?? throw new InvalidOperationException("OpenPipeWireRemote returned no file descriptor.");
 
-        // ---- 5. Connect the native PipeWire stream ----
-        PipeWireCapture.SetRemote(pipeWireFd, framerate, logger);
+            // ---- 5. Connect the native PipeWire stream ----
+            PipeWireCapture.SetRemote(pipeWireFd, framerate, logger);
 
-        // Explicit targets win over the size reported by Start; with both null, the Start result
-        // (always 1920x1080 here) is used.
-        var finalWidth = targetWidth ?? nativeWidth;
-        var finalHeight = targetHeight ?? nativeHeight;
+            // Explicit targets win over the size reported by Start; with both null, the Start result
+            // (always 1920x1080 here) is used.
+            var finalWidth = targetWidth ?? nativeWidth;
+            var finalHeight = targetHeight ?? nativeHeight;
 
-        return new PortalScreenCaptureSource(nodeId, finalWidth, finalHeight, framerate, connection, pipeWireFd, logger ?? NullLogger.Instance);
+            return new PortalScreenCaptureSource(nodeId, finalWidth, finalHeight, framerate, connection, pipeWireFd, logger ?? NullLogger.Instance);
+        }
+        catch
+        {
+            // A failed or cancelled step leaves nothing open.
+            pipeWireFd?.Dispose();
+            connection.Dispose();
+            throw;
+        }
     }
 
     // ------------------------------------------------------------------ //
@@ -283,14 +294,13 @@ internal sealed class PortalScreenCaptureSource : IScreenCaptureSource
                 Interface = RequestInterface,
                 Member = "Response",
             },
-            new MessageValueReader<bool>(
+            new MessageValueReader<bool?>(
                 (msg, stateObj) =>
                 {
                     var s = (PortalRequestState)stateObj!;
-                    // A non-matching path and a refused request both yield false; the handler can
-                    // only tell them apart by whether HandlePath was already set.
+                    // A non-matching path yields null, a refused request false.
                     if (s.HandlePath != null && msg.PathAsString != s.HandlePath)
-                        return false;
+                        return null;
 
                     var reader = msg.GetBodyReader();
                     var code = reader.ReadUInt32();
@@ -299,12 +309,12 @@ internal sealed class PortalScreenCaptureSource : IScreenCaptureSource
             (ex, matched, stateObj, _) =>
             {
                 var s = (PortalRequestState)stateObj!;
-                // An unmatched signal with no error is skipped here, so a nonzero response code
-                // never completes the task and only cancellation ends the wait.
-                if (!matched && ex == null) return;
+                // A signal for another request, with no error, is skipped; a nonzero response
+                // code fails the task.
+                if (matched == null && ex == null) return;
                 var tcs = (TaskCompletionSource<bool>)s.Tcs!;
                 if (ex != null) { tcs.TrySetException(ex); return; }
-                if (!matched) { tcs.TrySetException(new InvalidOperationException("SelectSources rejected by portal.")); return; }
+                if (matched == false) { tcs.TrySetException(new InvalidOperationException("SelectSources rejected by portal.")); return; }
                 tcs.TrySetResult(true);
             },
             ObserverFlags.None,
@@ -582,6 +592,8 @@ internal sealed class PortalScreenCaptureSource : IScreenCaptureSource
     public void Dispose()
     {
         _cts.Cancel();
+        // The loop may be mid-frame; it ends before the source and the native stream are released.
+        try { _captureTask.Wait(); } catch (AggregateException) { }
         _lkSource.Dispose();
         _cts.Dispose();
         // Resets the native stream state shared through the static wrapper, so a later source

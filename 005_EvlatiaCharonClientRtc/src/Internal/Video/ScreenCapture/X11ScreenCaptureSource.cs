@@ -189,10 +189,8 @@ internal sealed class X11ScreenCaptureSource : IScreenCaptureSource
             return src;
 
         var dstSize = dstW * dstH * 4;
-        // The scale buffer is reused across frames and only grows, so consumers of a frame share
-        // memory with the next frame.
-        if (_scaledBuffer.Length < dstSize)
-            _scaledBuffer = new byte[dstSize];
+        // Each frame gets its own buffer, since a consumer may keep a frame while the next is captured.
+        _scaledBuffer = new byte[dstSize];
 
         fixed (byte* pSrc = src)
         fixed (byte* pDst = _scaledBuffer)
@@ -222,6 +220,8 @@ internal sealed class X11ScreenCaptureSource : IScreenCaptureSource
     public void Dispose()
     {
         _cts.Cancel();
+        // The loop may be mid-frame; it ends before the source it submits to is disposed.
+        try { _captureTask.Wait(); } catch (AggregateException) { }
         _lkSource.Dispose();
         _cts.Dispose();
     }
