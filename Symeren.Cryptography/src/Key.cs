@@ -1,4 +1,3 @@
-using System.Text;
 using Symeren.Cryptography.Helpers;
 
 namespace Symeren.Cryptography;
@@ -33,24 +32,5 @@ public abstract record Key
             (Role: Role.Private, Algorithm: Algorithm.Rsa) => new RsaPrivateKey(key),
             _ => throw new NotSupportedException($"Unknown public key type")
         };
-    }
-
-    public override string ToString()
-    {
-        var builder = new StringBuilder();
-        builder.Append("Key");
-        builder.Append(" { ");
-        if (PrintMembers(builder))
-        {
-            builder.Append(' ');
-        }
-
-        builder.Append('}');
-        return builder.ToString();
-    }
-
-    protected virtual bool PrintMembers(StringBuilder builder)
-    {
-        return false;
     }
 }

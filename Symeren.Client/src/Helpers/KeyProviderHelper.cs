@@ -33,8 +33,8 @@ internal static class KeyProviderHelper
 
     private static void EnsureKeysExist()
     {
-        bool privateKeyExists = File.Exists(PublicKeyFileName);
-        bool publicKeyExists = File.Exists(PrivateKeyFileName);
+        bool publicKeyExists = File.Exists(PublicKeyFileName);
+        bool privateKeyExists = File.Exists(PrivateKeyFileName);
 
         // Fails when either file is absent, and the message names both expected paths.
         if (!privateKeyExists || !publicKeyExists)

@@ -79,8 +79,6 @@ internal static class KeyUtility
 
         var base64EncodedContent = string.Join("", content);
 
-        var contentBytes = Convert.FromBase64String(base64EncodedContent);
-
-        return contentBytes;
+        return Convert.FromBase64String(base64EncodedContent);
     }
 }

@@ -18,7 +18,6 @@ internal static class RsaFingerprintHelper
     private static byte[] GetFingerprintBytes(RSA rsa)
     {
         var publicKeyBytes = rsa.ExportSubjectPublicKeyInfo();
-        var hash = SHA256.HashData(publicKeyBytes);
-        return hash;
+        return SHA256.HashData(publicKeyBytes);
     }
 }
