@@ -139,8 +139,7 @@ internal sealed class VoiceService : IVoiceService, IEvlatiaService
             };
             // Records are copied with 'with' and a new member list, so a VoiceChannelState a
             // caller already holds keeps its old members.
-            existing = existing with { Members = members };
-            _states[notification.ChannelId] = existing;
+            _states[notification.ChannelId] = existing with { Members = members };
         }
         else
         {
