@@ -138,14 +138,13 @@ public sealed partial class VoiceParticipantViewModel : ViewModelBase
     {
         // With ConfigureAwait(false) the rest may run off the UI thread, so the property writes
         // below are posted back to it.
-        Bitmap? result = await avatarService.ResolveAsync(avatarBlobId).ConfigureAwait(false);
-        Bitmap? captured = result;
+        Bitmap? avatar = await avatarService.ResolveAsync(avatarBlobId).ConfigureAwait(false);
         Dispatcher.UIThread.Post(() =>
         {
-            Avatar = captured;
+            Avatar = avatar;
             // If the menu already exists it gets the avatar too. A menu created later copies
             // Avatar in CreateContextMenu.
-            _contextMenu?.SetAvatar(captured);
+            _contextMenu?.SetAvatar(avatar);
         });
     }
 

@@ -23,7 +23,7 @@ public partial class MessageItemView : UserControl
     {
         InitializeComponent();
         // The markdown package's styles size its text by this resource (headings by a multiple of it).
-        this.GetResourceObservable("MessageFontSize")
+        this.GetResourceObservable(AppAppearance.MessageFontSizeKey)
             .Subscribe(new AnonymousObserver<object?>(size => MarkdownHost.Resources["ControlContentThemeFontSize"] = size));
     }
 
@@ -76,8 +76,7 @@ public partial class MessageItemView : UserControl
         MarkdownHost.Children.Clear();
         if (viewModel?.ShowMarkdown == true)
         {
-            var markdown = new MarkdownScrollViewer { Markdown = viewModel.Text };
-            MarkdownHost.Children.Add(markdown);
+            MarkdownHost.Children.Add(new MarkdownScrollViewer { Markdown = viewModel.Text });
         }
     }
 

@@ -1,5 +1,4 @@
 using Avalonia.Controls;
-using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace Pnyx.Views.Main.Shared;
 
