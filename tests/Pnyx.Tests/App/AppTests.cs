@@ -147,7 +147,7 @@ public sealed class AppTests
         var settings = new InMemorySettings { Current = { ServerUrl = "http://127.0.0.1:5070" } };
         var connection = new FakeConnection();
         var (services, _) = Start(settings, connection);
-        await using var __ = services;
+        await using var _ = services;
         if (connected)
             connection.Set(ConnectionState.Connected);
         var options = services.GetRequiredService<ServerOptionsViewModel>();

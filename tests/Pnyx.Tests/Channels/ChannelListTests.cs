@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Pnyx.Tests.Channels;
 
-/// <summary>The channel column through the program's services against the stand-ins (issue 8).</summary>
+/// <summary>The channel column through the program's services against the stand-ins.</summary>
 public sealed class ChannelListTests
 {
     private static CancellationToken Cancel => TestContext.Current.CancellationToken;

@@ -12,7 +12,7 @@ using Xunit;
 
 namespace Pnyx.Tests.Members;
 
-/// <summary>The member column and the user context menu through the program's services (issue 9).</summary>
+/// <summary>The member column and the user context menu through the program's services.</summary>
 public sealed class MemberListTests
 {
     private static CancellationToken Cancel => TestContext.Current.CancellationToken;
