@@ -64,7 +64,7 @@ namespace Evlatia.Charon.Client.Rtc.Internal.Audio
         /// Sized for exactly FramesPerBuffer mono samples; the callback indexes it by sample count,
         /// so a larger buffer from the device would overrun it.
         /// </summary>
-        private readonly float[] _floatBuffer = new float[480];
+        private readonly float[] _floatBuffer = new float[FramesPerBuffer];
 
         public PortAudioCaptureStream(int deviceIndex, LiveKit.Rtc.AudioSource audioSource)
         {
@@ -179,16 +179,15 @@ namespace Evlatia.Charon.Client.Rtc.Internal.Audio
                 }
                 else if (envelope < 1f)
                 {
-                    System.Span<short> samples1 = System.Runtime.InteropServices.MemoryMarshal.Cast<byte, short>(new System.Span<byte>(buffer));
-                    for (int i = 0; i < samples1.Length; i++)
+                    System.Span<short> gatedSamples = System.Runtime.InteropServices.MemoryMarshal.Cast<byte, short>(new System.Span<byte>(buffer));
+                    for (int i = 0; i < gatedSamples.Length; i++)
                     {
-                        samples1[i] = (short)(samples1[i] * envelope);
+                        gatedSamples[i] = (short)(gatedSamples[i] * envelope);
                     }
                 }
             }
 
-            LiveKit.Rtc.AudioFrame frame = new LiveKit.Rtc.AudioFrame(buffer, SampleRate, Channels, (int)frameCount);
-            this._audioSource.CaptureFrame(frame);
+            this._audioSource.CaptureFrame(new LiveKit.Rtc.AudioFrame(buffer, SampleRate, Channels, (int)frameCount));
 
             return StreamCallbackResult.Continue;
         }
@@ -244,7 +243,7 @@ namespace Evlatia.Charon.Client.Rtc.Internal.Audio
             }
         }
 
-        private readonly float[] _floatBuffer = new float[480];
+        private readonly float[] _floatBuffer = new float[FramesPerBuffer];
 
         public PortAudioLoopbackStream(int inputDeviceIndex, int outputDeviceIndex)
         {
@@ -464,10 +463,10 @@ namespace Evlatia.Charon.Client.Rtc.Internal.Audio
             StreamCallbackFlags statusFlags,
             nint userData)
         {
-            // Despite the name this is a byte count: frames × channels × 2 bytes per Int16 sample,
+            // A byte count: frames × channels × 2 bytes per Int16 sample,
             // e.g. 480 × 1 × 2 = 960.
-            int requiredSamples = (int)frameCount * Channels * 2;
-            System.Span<byte> dst = new System.Span<byte>((void*)output, requiredSamples);
+            int requiredBytes = (int)frameCount * Channels * 2;
+            System.Span<byte> dst = new System.Span<byte>((void*)output, requiredBytes);
 
             if (this._stopping)
             {
@@ -489,13 +488,13 @@ namespace Evlatia.Charon.Client.Rtc.Internal.Audio
                     float vol = this._masterVolume;
                     // A short mixer frame is copied as is and the rest padded with silence below;
                     // a longer one is cut to the device buffer.
-                    int bytesToCopy = System.Math.Min(frameData.Length, requiredSamples);
+                    int bytesToCopy = System.Math.Min(frameData.Length, requiredBytes);
 
                     // Gain within 0.0001 of 1 is treated as unity and copied without scaling.
                     if (System.Math.Abs(vol - 1f) > 0.0001f)
                     {
                         System.Span<short> srcShorts = System.Runtime.InteropServices.MemoryMarshal.Cast<byte, short>(
-                            System.MemoryExtensions.AsSpan(frameData, 0, bytesToCopy));
+                            frameData.AsSpan(0, bytesToCopy));
                         System.Span<short> dstShorts = System.Runtime.InteropServices.MemoryMarshal.Cast<byte, short>(dst[..bytesToCopy]);
                         for (int i = 0; i < srcShorts.Length; i++)
                         {
@@ -507,10 +506,10 @@ namespace Evlatia.Charon.Client.Rtc.Internal.Audio
                     }
                     else
                     {
-                        System.MemoryExtensions.AsSpan(frameData, 0, bytesToCopy).CopyTo(dst);
+                        frameData.AsSpan(0, bytesToCopy).CopyTo(dst);
                     }
 
-                    if (bytesToCopy < requiredSamples)
+                    if (bytesToCopy < requiredBytes)
                     {
                         dst[bytesToCopy..].Clear();
                     }

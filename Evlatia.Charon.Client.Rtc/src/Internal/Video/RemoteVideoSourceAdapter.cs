@@ -1,5 +1,3 @@
-using Evlatia.Charon.Client.Rtc.Internal.Video;
-
 using System;
 using System.Threading;
 using System.Threading.Tasks;
@@ -19,16 +17,16 @@ internal sealed class RemoteVideoSourceAdapter : IVideoSource, System.IDisposabl
     /// Frames come from this stream already converted to RGBA by LiveKit, so no per-frame
     /// conversion happens here.
     /// </summary>
-    private readonly LiveKit.Rtc.VideoStream _stream;
+    private readonly VideoStream _stream;
     private readonly CancellationTokenSource _cts = new();
 
     public event System.Action<RtcVideoFrame>? FrameAvailable;
     public int  Width  { get; private set; }
     public int  Height { get; private set; }
 
-    public RemoteVideoSourceAdapter(LiveKit.Rtc.RemoteTrack track)
+    public RemoteVideoSourceAdapter(RemoteTrack track)
     {
-        _stream = LiveKit.Rtc.VideoStream.FromTrack(track, LiveKit.Proto.VideoBufferType.Rgba);
+        _stream = VideoStream.FromTrack(track, VideoBufferType.Rgba);
         _ = Task.Run(() => RunAsync(_cts.Token), _cts.Token);
     }
 
@@ -39,8 +37,8 @@ internal sealed class RemoteVideoSourceAdapter : IVideoSource, System.IDisposabl
             await foreach (var evt in _stream.WithCancellation(ct))
             {
                 var frame = evt.Frame;
-                this.Width  = frame.Width;
-                this.Height = frame.Height;
+                Width  = frame.Width;
+                Height = frame.Height;
 
                 // Copies each frame into a fresh array so subscribers may keep the bytes after the
                 // stream reuses or frees its buffer.

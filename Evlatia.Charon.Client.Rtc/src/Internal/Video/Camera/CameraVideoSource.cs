@@ -4,11 +4,11 @@ namespace Evlatia.Charon.Client.Rtc.Internal.Video.Camera
     /// Publishes camera frames to LiveKit and raises FrameAvailable with the same bytes for
     /// self-view; size is fixed by the characteristics given at construction.
     /// </summary>
-    internal sealed class CameraVideoSource : Evlatia.Charon.Client.Rtc.IVideoSource, System.IDisposable
+    internal sealed class CameraVideoSource : IVideoSource, System.IDisposable
     {
         private readonly LiveKit.Rtc.VideoSource _lkSource;
         private FlashCap.CaptureDevice? _captureDevice;
-        public event System.Action<Evlatia.Charon.Client.Rtc.RtcVideoFrame>? FrameAvailable;
+        public event System.Action<RtcVideoFrame>? FrameAvailable;
         public int Width { get; private set; }
         public int Height { get; private set; }
         /// <summary>Completes once the device is open and started, or fails with what the open threw.</summary>
@@ -66,8 +66,7 @@ namespace Evlatia.Charon.Client.Rtc.Internal.Video.Camera
             }
 
             // RTC event subscribers — for self-view.
-            RtcVideoFrame frame = new RtcVideoFrame(data, w, h, RtcVideoFormat.Rgb24);
-            this.FrameAvailable?.Invoke(frame);
+            this.FrameAvailable?.Invoke(new RtcVideoFrame(data, w, h, RtcVideoFormat.Rgb24));
 
             // LiveKit subscribers — direct buffer upload.
             LiveKit.Rtc.VideoFrame lkFrame = new LiveKit.Rtc.VideoFrame(

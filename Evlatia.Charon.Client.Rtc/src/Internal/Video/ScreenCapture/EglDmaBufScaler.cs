@@ -80,10 +80,10 @@ internal static partial class EglDmaBufScaler
     /// </summary>
     internal static uint SpaFormatToDrmFourcc(uint spaFormat) => spaFormat switch
     {
-        7 => DrmFormatXbgr8888,  // RGBx → XBGR8888: memory R,G,B,x
-        8 => DrmFormatXrgb8888,  // BGRx → XRGB8888: memory B,G,R,x
-        11 => DrmFormatAbgr8888,  // RGBA → ABGR8888: memory R,G,B,A
-        12 => DrmFormatArgb8888,  // BGRA → ARGB8888: memory B,G,R,A
+        PipeWireNative.SpaVideoFormatRGBx => DrmFormatXbgr8888,  // RGBx → XBGR8888: memory R,G,B,x
+        PipeWireNative.SpaVideoFormatBGRx => DrmFormatXrgb8888,  // BGRx → XRGB8888: memory B,G,R,x
+        PipeWireNative.SpaVideoFormatRGBA => DrmFormatAbgr8888,  // RGBA → ABGR8888: memory R,G,B,A
+        PipeWireNative.SpaVideoFormatBGRA => DrmFormatArgb8888,  // BGRA → ARGB8888: memory B,G,R,A
         _ => DrmFormatArgb8888,
     };
 
@@ -563,7 +563,7 @@ internal static partial class EglDmaBufScaler
         glBindTexture(GlTexture2D, _dstTex);
         // Passing no pixel data allocates the storage without uploading anything; the draw fills
         // it.
-        glTexImage2D(GlTexture2D, 0, unchecked((int)GlRgba), w, h, 0, GlRgba, GlUnsignedByte, IntPtr.Zero);
+        glTexImage2D(GlTexture2D, 0, (int)GlRgba, w, h, 0, GlRgba, GlUnsignedByte, IntPtr.Zero);
         glTexParameteri(GlTexture2D, GlTextureMinFilter, (int)GlLinear);
         glTexParameteri(GlTexture2D, GlTextureMagFilter, (int)GlLinear);
         glBindTexture(GlTexture2D, 0);

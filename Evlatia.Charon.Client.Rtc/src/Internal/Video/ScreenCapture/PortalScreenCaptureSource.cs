@@ -435,8 +435,7 @@ internal sealed class PortalScreenCaptureSource : IScreenCaptureSource
             state.HandlePath = requestHandlePath;
 
             using var _ = ct.Register(() => tcs.TrySetCanceled());
-            // This awaits the same task as tcs, reached through the state object.
-            return await ((TaskCompletionSource<(uint, int, int)>)state.Tcs!).Task;
+            return await tcs.Task;
         }
         finally
         {

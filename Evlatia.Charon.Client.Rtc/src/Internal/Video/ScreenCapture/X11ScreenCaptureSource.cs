@@ -67,7 +67,6 @@ internal sealed class X11ScreenCaptureSource : IScreenCaptureSource
     private readonly CancellationTokenSource _cts = new();
     private readonly Task _captureTask;
     private readonly nint _captureTarget;
-    private byte[] _scaledBuffer = [];
 
     private const ulong AllPlanes = 0xFFFFFFFFFFFFFFFF;
     private const int ZPixmap = 2;
@@ -190,15 +189,15 @@ internal sealed class X11ScreenCaptureSource : IScreenCaptureSource
 
         var dstSize = dstW * dstH * 4;
         // Each frame gets its own buffer, since a consumer may keep a frame while the next is captured.
-        _scaledBuffer = new byte[dstSize];
+        var scaled = new byte[dstSize];
 
         fixed (byte* pSrc = src)
-        fixed (byte* pDst = _scaledBuffer)
+        fixed (byte* pDst = scaled)
         {
             // Filter mode 3 = box filter
             LibYuv.ARGBScale(pSrc, srcW * 4, srcW, srcH, pDst, dstW * 4, dstW, dstH, 3);
         }
-        return _scaledBuffer;
+        return scaled;
     }
 
     private static void ConvertBgraToRgba(byte[] data)
